@@ -3628,6 +3628,21 @@ namespace LordaBex
         }
 
         /// <summary>
+        /// Creates the one-pixel texture of that colour the first time and keeps it in the ref
+        /// field; later calls return the stored texture.
+        /// </summary>
+        private static Texture2D Get1x1Tex(Color color, ref Texture2D tex)
+        {
+            if (tex == null)
+            {
+                tex = new Texture2D(1, 1);
+                tex.SetPixel(0, 0, color);
+                tex.Apply();
+            }
+            return tex;
+        }
+
+        /// <summary>
         /// Styles are built once and kept in statics. Each line only builds a style that is still
         /// null.
         /// </summary>

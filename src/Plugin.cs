@@ -13,12 +13,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using TMPro;
 
-// 语言枚举
-public enum DisplayLanguage { 中文, English }
-
-// 背起位置枚举
-public enum CarryPosition { 背上, 头顶上, 环绕飞行, 垂直背起, 火车队列, 身前怀抱 }
-
 /// <summary>插件主类，负责配置项定义以及 Harmony 补丁的应用。</summary>
 [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 public class Plugin : BaseUnityPlugin
