@@ -100,11 +100,13 @@ namespace LordaBex.Tests
 
         // ---- network ----
 
+        public LoopbackRelay Relay { get; private set; }
+
         public LoopbackRelay StartRelay()
         {
-            var relay = new LoopbackRelay(PhotonNetwork.ServerAddress, 0);
-            _network.Add(relay);
-            return relay;
+            Relay = new LoopbackRelay(PhotonNetwork.ServerAddress, 0);
+            _network.Add(Relay);
+            return Relay;
         }
 
         /// <summary>Another player's client on the same relay, with the events it received.</summary>
