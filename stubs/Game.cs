@@ -3,7 +3,9 @@
 // NoInlining so the patches hold, and each does something that can be seen.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using ExitGames.Client.Photon;
 using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 
 public class PlayerAvatar : MonoBehaviour
@@ -32,6 +34,9 @@ public class PlayerAvatar : MonoBehaviour
     public Quaternion clientRotation;
     public Quaternion clientRotationCurrent;
 
+    private const byte SyncEventCode = 201;
+    private float _syncTimer;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
@@ -41,6 +46,37 @@ public class PlayerAvatar : MonoBehaviour
             instance = this;
         }
         if (!GameDirector.instance.PlayerList.Contains(this)) GameDirector.instance.PlayerList.Add(this);
+        PhotonNetwork.NetworkingClient.EventReceived -= OnSync;
+        PhotonNetwork.NetworkingClient.EventReceived += OnSync;
+    }
+
+    /// <summary>In a room the owner sends its transform ten times a second; other clients follow clientPosition.</summary>
+    private void Update()
+    {
+        if (!PhotonNetwork.InRoom) return;
+        if (!photonView.IsMine)
+        {
+            transform.position = clientPositionCurrent = clientPosition;
+            transform.rotation = clientRotationCurrent = clientRotation;
+            return;
+        }
+        _syncTimer -= Time.deltaTime;
+        if (_syncTimer > 0f) return;
+        _syncTimer = 0.1f;
+        Vector3 p = transform.position;
+        Quaternion r = transform.rotation;
+        PhotonNetwork.RaiseEvent(SyncEventCode, new object[] { photonView.ViewID, p.x, p.y, p.z, r.x, r.y, r.z, r.w },
+            new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
+    }
+
+    private static void OnSync(EventData e)
+    {
+        if (e.Code != SyncEventCode) return;
+        var d = (object[])e.CustomData;
+        PlayerAvatar avatar = PhotonView.Find((int)d[0])?.GetComponent<PlayerAvatar>();
+        if (avatar == null || avatar.photonView.IsMine) return;
+        avatar.clientPosition = new Vector3((float)d[1], (float)d[2], (float)d[3]);
+        avatar.clientRotation = new Quaternion((float)d[4], (float)d[5], (float)d[6], (float)d[7]);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -38,6 +38,8 @@ public static class GameWorld
         var avatar = root.AddComponent<PlayerAvatar>();
         avatar.photonView = view;
         avatar.playerName = name;
+        avatar.clientPosition = position;
+        avatar.clientRotation = root.transform.rotation;
         avatar.physGrabber = root.AddComponent<PhysGrabber>();
         avatar.localCamera = Child(root, "Camera", new Vector3(0f, 1.6f, 0f), "Default").AddComponent<Camera>();
 
@@ -72,7 +74,7 @@ public static class GameWorld
             var controller = controllerGo.AddComponent<PlayerController>();
             controller.rb = controllerGo.AddComponent<Rigidbody>();
             controller.CollisionController = controllerGo.AddComponent<PlayerCollisionController>();
-            Box(controllerGo, new Vector3(0.5f, 1.6f, 0.5f), new Vector3(0f, 0.8f, 0f));
+            Box(controllerGo, new Vector3(0.6f, 1.8f, 0.6f), new Vector3(0f, 0.9f, 0f));
         }
         return avatar;
     }
