@@ -12,7 +12,6 @@ using BepInEx.Bootstrap;
 using LordaBex;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 internal static class Program
 {
@@ -113,7 +112,7 @@ internal static class Program
                 case "config": SetConfig(string.Join(" ", w.Skip(1).Take(w.Length - 2)), w[w.Length - 1]); break;
                 case "kill": GameWorld.Kill(FindAvatar(w[1])); break;
                 case "revive": GameWorld.Revive(FindAvatar(w[1])); break;
-                case "level": SceneManager.LoadScene("Level"); break;
+                case "level": GameWorld.LoadLevel(); break;
                 case "menu":
                     if (_menuInstalled) ShowMenu();
                     else Console.WriteLine("[menu] MenuLib is not installed (start with --menu)");

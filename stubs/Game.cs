@@ -71,6 +71,7 @@ public class PlayerAvatar : MonoBehaviour
 
     private static void OnSync(EventData e)
     {
+        if (e.Code == GameWorld.LevelEventCode && e.Sender == PhotonNetwork.MasterClient?.ActorNumber) UnityEngine.SceneManagement.SceneManager.LoadScene("Level");
         if (e.Code != SyncEventCode) return;
         var d = (object[])e.CustomData;
         PlayerAvatar avatar = PhotonView.Find((int)d[0])?.GetComponent<PlayerAvatar>();

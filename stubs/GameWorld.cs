@@ -107,6 +107,16 @@ public static class GameWorld
         avatar.ReviveRPC();
     }
 
+    public const byte LevelEventCode = 202;
+
+    /// <summary>Loads the next level: in a room the master makes every client load it, as the game's run manager does.</summary>
+    public static void LoadLevel()
+    {
+        if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient)
+            PhotonNetwork.RaiseEvent(LevelEventCode, new object[0], new Photon.Realtime.RaiseEventOptions { Receivers = Photon.Realtime.ReceiverGroup.All }, ExitGames.Client.Photon.SendOptions.SendReliable);
+        else if (!PhotonNetwork.InRoom) UnityEngine.SceneManagement.SceneManager.LoadScene("Level");
+    }
+
     /// <summary>The level's floor: its top at y = 0, on layer Level.</summary>
     public static GameObject LayFloor()
     {
