@@ -33,8 +33,6 @@ namespace UnityEngine
             if (obj is GameObject go) go.DestroyTree();
             else if (obj is Component c) c.gameObject.RemoveComponent(c);
         }
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         public static T[] FindObjectsOfType<T>() where T : Object
             => Simulation.Objects.Where(o => !o.destroyed && o.activeInHierarchy).SelectMany(o => o.GetComponentsInChildren<T>()).Distinct().ToArray();
     }
@@ -187,7 +185,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Screen
@@ -248,7 +245,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.fixedDeltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             _behaviours.RemoveAll(b => b.destroyed);
             foreach (var mb in _pendingStart.ToList())
             {

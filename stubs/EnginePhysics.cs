@@ -10,7 +10,7 @@ namespace UnityEngine
 
     public class PhysicMaterial : Object { }
 
-    public class Collision { public Collider collider; }
+    public class Collision { }
 
     public class Rigidbody : Component
     {
@@ -49,7 +49,6 @@ namespace UnityEngine
         public Collider collider;
         public Vector3 point;
         public float distance;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public struct LayerMask

@@ -285,7 +285,7 @@ public class GameDirector : MonoBehaviour
 
 public class Item : MonoBehaviour { }
 
-public enum InputKey { Jump, Crouch, Sprint, Interact }
+public enum InputKey { Jump }
 
 public static class SemiFunc
 {

@@ -57,9 +57,6 @@ namespace Photon.Realtime
                 case null: w.Write('n'); break;
                 case int i: w.Write('i'); w.Write(i); break;
                 case float f: w.Write('f'); w.Write(f); break;
-                case double d: w.Write('d'); w.Write(d); break;
-                case bool b: w.Write('b'); w.Write(b); break;
-                case byte y: w.Write('y'); w.Write(y); break;
                 case string s: w.Write('s'); w.Write(s); break;
                 case object[] a: w.Write('a'); w.Write(a.Length); foreach (var x in a) WriteValue(w, x); break;
                 default: throw new NotSupportedException("Cannot send " + v.GetType());
@@ -72,9 +69,6 @@ namespace Photon.Realtime
             {
                 case 'i': return r.ReadInt32();
                 case 'f': return r.ReadSingle();
-                case 'd': return r.ReadDouble();
-                case 'b': return r.ReadBoolean();
-                case 'y': return r.ReadByte();
                 case 's': return r.ReadString();
                 case 'a': var a = new object[r.ReadInt32()]; for (int i = 0; i < a.Length; i++) a[i] = ReadValue(r); return a;
                 default: return null;
