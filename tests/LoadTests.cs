@@ -28,7 +28,9 @@ namespace LordaBex.Tests
                 Assert.Contains(key + " = ", file);
             Assert.Contains("Carry Friend Mod Version = 1.0.4", file);
 
-            var patched = new Harmony(Plugin.PluginGuid).GetPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
+            // MenuLib's methods are patched too once another test has loaded it.
+            var patched = new Harmony(Plugin.PluginGuid).GetPatchedMethods().Where(m => m.DeclaringType.Namespace != "MenuLib")
+                .Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
             Assert.Equal(PatchedTargets.OrderBy(n => n), patched.OrderBy(n => n));
             Assert.True(HurtColliderPlayerHurtPatch.PatchValidated);
             Assert.NotNull(Plugin.Delegate_ImpactDisable);
