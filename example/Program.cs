@@ -108,7 +108,7 @@ internal static class Program
                     busyFrames = w[0] == "tap" ? 1 : Frames(w[2]);
                     whenDone = () => Input.SetKey(key, false);
                     break;
-                case "look": Look(FindAvatar(w[1])); break;
+                case "look": GameWorld.Look(PlayerAvatar.instance, FindAvatar(w[1])); break;
                 case "config": SetConfig(string.Join(" ", w.Skip(1).Take(w.Length - 2)), w[w.Length - 1]); break;
                 case "kill": GameWorld.Kill(FindAvatar(w[1])); break;
                 case "revive": GameWorld.Revive(FindAvatar(w[1])); break;
@@ -147,17 +147,6 @@ internal static class Program
         if (GameDirector.instance == null) return;
         foreach (var gone in GameDirector.instance.PlayerList.Where(p => actors.All(a => a.ActorNumber != p.photonView.ViewID / 1000)).ToList())
             UnityEngine.Object.Destroy(gone.gameObject);
-    }
-
-    /// <summary>Turns the local avatar toward another one and points its camera at that one's chest.</summary>
-    private static void Look(PlayerAvatar target)
-    {
-        PlayerAvatar local = PlayerAvatar.instance;
-        Vector3 flat = target.transform.position - local.transform.position;
-        flat.y = 0f;
-        local.transform.rotation = Quaternion.LookRotation(flat);
-        Transform cam = local.localCamera.transform;
-        cam.rotation = Quaternion.LookRotation(target.transform.position + Vector3.up * 0.9f - cam.position);
     }
 
     private static void SetConfig(string key, string value)

@@ -107,6 +107,16 @@ public static class GameWorld
         avatar.ReviveRPC();
     }
 
+    /// <summary>Turns an avatar toward another and points its camera at that one's chest, as the player's mouse would.</summary>
+    public static void Look(PlayerAvatar who, PlayerAvatar target)
+    {
+        Vector3 flat = target.transform.position - who.transform.position;
+        flat.y = 0f;
+        who.transform.rotation = Quaternion.LookRotation(flat);
+        Transform cam = who.localCamera.transform;
+        cam.rotation = Quaternion.LookRotation(target.transform.position + Vector3.up * 0.9f - cam.position);
+    }
+
     public const byte LevelEventCode = 202;
 
     /// <summary>Loads the next level: in a room the master makes every client load it, as the game's run manager does.</summary>

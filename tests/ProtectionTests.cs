@@ -8,16 +8,20 @@ namespace LordaBex.Tests
     /// <summary>Jobs 13 and 14, offline: Alice (local, view 1001) and Bob (view 2001).</summary>
     public class ProtectionTests
     {
-        private static (World, PlayerAvatar, PlayerAvatar) AliceCarriesBob()
+        /// <summary>Alice looks at Bob and holds E (she carries him) or R (he carries her).</summary>
+        private static (World, PlayerAvatar, PlayerAvatar) Carry(KeyCode key)
         {
             var world = new World().Load();
             PlayerAvatar alice = world.Spawn(1, "Alice");
             PlayerAvatar bob = world.Spawn(2, "Bob");
             world.Look(bob);
-            world.Hold(KeyCode.E, 0.7f);
-            Assert.Equal(1001, world.CarrierOf(bob));
+            world.Hold(key, 0.7f);
+            if (key == KeyCode.E) Assert.Equal(1001, world.CarrierOf(bob));
+            else Assert.Equal(2001, world.CarrierOf(alice));
             return (world, alice, bob);
         }
+
+        private static (World, PlayerAvatar, PlayerAvatar) AliceCarriesBob() => Carry(KeyCode.E);
 
         private static void Impact(PhysGrabObjectImpactDetector detector)
             => typeof(PhysGrabObjectImpactDetector).GetMethod("OnCollisionStay", BindingFlags.Instance | BindingFlags.NonPublic)
@@ -26,18 +30,13 @@ namespace LordaBex.Tests
         [Fact]
         public void PassengerIsGuardedWhileCarriedAndNotAfterTheDrop()
         {
-            var world = new World().Load();
+            var (world, alice, bob) = Carry(KeyCode.R);
             using (world)
             {
-                PlayerAvatar alice = world.Spawn(1, "Alice");
-                PlayerAvatar bob = world.Spawn(2, "Bob");
                 var crate = new GameObject("Crate").AddComponent<PhysGrabObject>();
                 crate.impactDetector = crate.gameObject.AddComponent<PhysGrabObjectImpactDetector>();
                 var wings = alice.GetComponent<ItemUpgradePlayerTumbleWingsLogic>();
                 wings.currentState = 0;
-                world.Look(bob);
-                world.Hold(KeyCode.R, 0.7f);
-                Assert.Equal(2001, world.CarrierOf(alice));
                 alice.physGrabber.grabbed = true;
                 alice.physGrabber.grabbedPhysGrabObject = crate;
                 Input.SetKey(KeyCode.W, true);
@@ -95,15 +94,9 @@ namespace LordaBex.Tests
         [Fact]
         public void PassengerGrabbingItsCarriersHealthGrabIsDropped()
         {
-            var world = new World().Load();
+            var (world, alice, bob) = Carry(KeyCode.R);
             using (world)
             {
-                PlayerAvatar alice = world.Spawn(1, "Alice");
-                PlayerAvatar bob = world.Spawn(2, "Bob");
-                world.Look(bob);
-                world.Hold(KeyCode.R, 0.7f);
-                Assert.Equal(2001, world.CarrierOf(alice));
-
                 alice.physGrabber.GrabStatic(bob.healthGrab.staticGrabObject);
                 world.Step();
                 Assert.Null(world.CarrierOf(alice));

@@ -80,15 +80,7 @@ namespace LordaBex.Tests
         }
 
         /// <summary>Turns the local avatar and camera toward another avatar, as the example's look does.</summary>
-        public void Look(PlayerAvatar target)
-        {
-            PlayerAvatar local = PlayerAvatar.instance;
-            Vector3 flat = target.transform.position - local.transform.position;
-            flat.y = 0f;
-            local.transform.rotation = Quaternion.LookRotation(flat);
-            Transform cam = local.localCamera.transform;
-            cam.rotation = Quaternion.LookRotation(target.transform.position + Vector3.up * 0.9f - cam.position);
-        }
+        public void Look(PlayerAvatar target) => GameWorld.Look(PlayerAvatar.instance, target);
 
         public void Set(string key, string value)
             => Plugin.Instance.Config.Select(kv => kv.Value).Single(e => e.Definition.Key == key).SetSerializedValue(value);
