@@ -110,8 +110,8 @@ internal static class Program
                     break;
                 case "look": GameWorld.Look(PlayerAvatar.instance, FindAvatar(w[1])); break;
                 case "config": SetConfig(string.Join(" ", w.Skip(1).Take(w.Length - 2)), w[w.Length - 1]); break;
-                case "kill": GameWorld.Kill(FindAvatar(w[1])); break;
-                case "revive": GameWorld.Revive(FindAvatar(w[1])); break;
+                case "kill": GameWorld.KillEverywhere(FindAvatar(w[1])); break;
+                case "revive": GameWorld.ReviveEverywhere(FindAvatar(w[1])); break;
                 case "level": GameWorld.LoadLevel(); break;
                 case "menu":
                     if (_menuInstalled) ShowMenu();

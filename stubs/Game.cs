@@ -72,6 +72,13 @@ public class PlayerAvatar : MonoBehaviour
     private static void OnSync(EventData e)
     {
         if (e.Code == GameWorld.LevelEventCode && e.Sender == PhotonNetwork.MasterClient?.ActorNumber) UnityEngine.SceneManagement.SceneManager.LoadScene("Level");
+        if (e.Code == GameWorld.KillEventCode || e.Code == GameWorld.ReviveEventCode)
+        {
+            PlayerAvatar target = PhotonView.Find((int)e.CustomData)?.GetComponent<PlayerAvatar>();
+            if (target == null) return;
+            if (e.Code == GameWorld.KillEventCode) GameWorld.Kill(target);
+            else GameWorld.Revive(target);
+        }
         if (e.Code != SyncEventCode) return;
         var d = (object[])e.CustomData;
         PlayerAvatar avatar = PhotonView.Find((int)d[0])?.GetComponent<PlayerAvatar>();

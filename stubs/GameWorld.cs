@@ -1,5 +1,5 @@
 // Stand-in for the game's spawning and level (global namespace): builds an avatar the way the game's
-// prefab would, kills and revives it, and lays the level's floor.
+// prefab would, kills and revives it (in a room on every client), and lays the level's floor.
 using Photon.Pun;
 using UnityEngine;
 
@@ -117,13 +117,29 @@ public static class GameWorld
         cam.rotation = Quaternion.LookRotation(target.transform.position + Vector3.up * 0.9f - cam.position);
     }
 
-    public const byte LevelEventCode = 202;
+    public const byte LevelEventCode = 202, KillEventCode = 203, ReviveEventCode = 204;
+
+    private static void ToAll(byte code, object data)
+        => PhotonNetwork.RaiseEvent(code, data, new Photon.Realtime.RaiseEventOptions { Receivers = Photon.Realtime.ReceiverGroup.All }, ExitGames.Client.Photon.SendOptions.SendReliable);
+
+    /// <summary>Kills a player: in a room on every client, as the game's death reaches every client; offline here.</summary>
+    public static void KillEverywhere(PlayerAvatar avatar)
+    {
+        if (PhotonNetwork.InRoom) ToAll(KillEventCode, avatar.photonView.ViewID);
+        else Kill(avatar);
+    }
+
+    /// <summary>Revives a player: in a room on every client, as the game's revive does; offline here.</summary>
+    public static void ReviveEverywhere(PlayerAvatar avatar)
+    {
+        if (PhotonNetwork.InRoom) ToAll(ReviveEventCode, avatar.photonView.ViewID);
+        else Revive(avatar);
+    }
 
     /// <summary>Loads the next level: in a room the master makes every client load it, as the game's run manager does.</summary>
     public static void LoadLevel()
     {
-        if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient)
-            PhotonNetwork.RaiseEvent(LevelEventCode, new object[0], new Photon.Realtime.RaiseEventOptions { Receivers = Photon.Realtime.ReceiverGroup.All }, ExitGames.Client.Photon.SendOptions.SendReliable);
+        if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient) ToAll(LevelEventCode, new object[0]);
         else if (!PhotonNetwork.InRoom) UnityEngine.SceneManagement.SceneManager.LoadScene("Level");
     }
 
