@@ -972,13 +972,30 @@ namespace LordaBex
                         {
                             _isBeingCarried = false;
                             _myCarrier = null;
+                            // Its table entry goes too, so the carrier's pose no longer holds it.
+                            if (local.photonView != null)
+                                ActiveCarries.Remove(local.photonView.ViewID);
                             PlayerTumble localTumble = GetPlayerTumble(local);
                             if (localTumble != null)
                                 localTumble.TumbleRequest(false, false);
+                            // The bodies made kinematic and the crouch forced at the carry are released too.
+                            Rigidbody localTumbleRb = localTumble != null ? GetTumbleRb(localTumble) : null;
+                            if (localTumbleRb != null)
+                                localTumbleRb.isKinematic = false;
+                            Rigidbody localAvatarRb = local.GetComponent<Rigidbody>();
+                            if (localAvatarRb != null)
+                                localAvatarRb.isKinematic = false;
                             local.TumbleStop();
                             if (PlayerController.instance != null)
                             {
                                 PlayerController.instance.enabled = true;
+                                PlayerController.instance.Crouching = false;
+                                if (Plugin.Ref_PlayerControllerToggleCrouch != null)
+                                    Plugin.Ref_PlayerControllerToggleCrouch.Invoke(PlayerController.instance) = false;
+                                if (Plugin.Ref_PlayerControllerCrouchOverrideTimer != null)
+                                    Plugin.Ref_PlayerControllerCrouchOverrideTimer.Invoke(PlayerController.instance) = 0f;
+                                if (PlayerController.instance.rb != null)
+                                    PlayerController.instance.rb.isKinematic = false;
                             }
                             local.UpdateState(false, false, false, false, false);
                         }
@@ -1780,10 +1797,11 @@ namespace LordaBex
                                 catch { }
 
                                 // Replays every current carry to the new joiner only, so it sees
-                                // passengers that were picked up before it arrived.
+                                // passengers that were picked up before it arrived. A passenger
+                                // that is not a findable avatar is sent as a head (type 2).
                                 foreach (var kvp in ActiveCarries)
                                 {
-                                    SendCarryEventToPlayer(sender, kvp.Value, kvp.Key, 1, 1);
+                                    SendCarryEventToPlayer(sender, kvp.Value, kvp.Key, FindPlayerAvatarByViewID(kvp.Key) == null ? 2 : 1, 1);
                                 }
                             }
                         }
@@ -1806,8 +1824,10 @@ namespace LordaBex
                         }
                         else if (actionType == 6)
                         {
-                            // Forwarded drop request [carrierViewId, targetViewId, targetType, 6] from a client
-                            if (PhotonNetwork.IsMasterClient && (IsViewOwnedBy(carrierViewId, senderActor) || IsViewOwnedBy(targetViewId, senderActor)))
+                            // Forwarded drop request [carrierViewId, targetViewId, targetType, 6] from a client,
+                            // for a pair that the host's table holds
+                            if (PhotonNetwork.IsMasterClient && (IsViewOwnedBy(carrierViewId, senderActor) || IsViewOwnedBy(targetViewId, senderActor))
+                                && ActiveCarries.TryGetValue(targetViewId, out int pairedCarrierId) && pairedCarrierId == carrierViewId)
                             {
                                 if (carrierViewId != 0 && targetViewId != 0)
                                 {
@@ -1819,9 +1839,11 @@ namespace LordaBex
                         }
                         else
                         {
-                            // Carry syncs come from the Master Client; a drop may also come from the carrier or passenger themselves
+                            // Carry syncs come from the Master Client; a drop may also come from the carrier or passenger themselves,
+                            // for a pair that this client's table holds
                             bool allowed = fromMaster ||
-                                (actionType == 2 && (IsViewOwnedBy(carrierViewId, senderActor) || IsViewOwnedBy(targetViewId, senderActor)));
+                                (actionType == 2 && (IsViewOwnedBy(carrierViewId, senderActor) || IsViewOwnedBy(targetViewId, senderActor))
+                                 && ActiveCarries.TryGetValue(targetViewId, out int pairedCarrierId) && pairedCarrierId == carrierViewId);
                             if (allowed)
                             {
                                 HandleCarryAction(carrierViewId, targetViewId, targetType, actionType);
@@ -4426,10 +4448,24 @@ namespace LordaBex
                         PlayerTumble localTumble = GetPlayerTumble(local);
                         if (localTumble != null)
                             localTumble.TumbleRequest(false, false);
+                        // The bodies made kinematic and the crouch forced at the carry are released too.
+                        Rigidbody localTumbleRb = localTumble != null ? GetTumbleRb(localTumble) : null;
+                        if (localTumbleRb != null)
+                            localTumbleRb.isKinematic = false;
+                        Rigidbody localAvatarRb = local.GetComponent<Rigidbody>();
+                        if (localAvatarRb != null)
+                            localAvatarRb.isKinematic = false;
                         local.TumbleStop();
                         if (PlayerController.instance != null)
                         {
                             PlayerController.instance.enabled = true;
+                            PlayerController.instance.Crouching = false;
+                            if (Plugin.Ref_PlayerControllerToggleCrouch != null)
+                                Plugin.Ref_PlayerControllerToggleCrouch.Invoke(PlayerController.instance) = false;
+                            if (Plugin.Ref_PlayerControllerCrouchOverrideTimer != null)
+                                Plugin.Ref_PlayerControllerCrouchOverrideTimer.Invoke(PlayerController.instance) = 0f;
+                            if (PlayerController.instance.rb != null)
+                                PlayerController.instance.rb.isKinematic = false;
                         }
                         local.UpdateState(false, false, false, false, false);
                     }
@@ -4472,11 +4508,13 @@ namespace LordaBex
 
         /// <summary>
         /// Drops every passenger to the ground, frees the local player, restores colliders, then
-        /// empties every table. The Host* settings go back to their defaults until the next config
-        /// event from the host.
+        /// empties every table but the collision restores queued here. The Host* settings go back
+        /// to their defaults until the next config event from the host.
         /// </summary>
         private void ResetState()
         {
+            // Cleared first, so the restores queued below for the passengers dropped now are kept.
+            PendingRestores.Clear();
             try
             {
                 PlayerAvatar local = PlayerAvatar.instance;
@@ -4612,7 +4650,6 @@ namespace LordaBex
             _avatarTumbleCache.Clear();
             _playerNameCache.Clear();
             _colliderCache.Clear();
-            PendingRestores.Clear();
             DetectorTumbleCache.Clear();
             DetectorHeadCache.Clear();
             _handshakeRetryTimer = 0f;

@@ -66,13 +66,11 @@ namespace LordaBex
             // With the patch not validated, damage always proceeds as normal.
             if (!PatchValidated) return true;
 
-            // Resolve the PlayerTumble from the HurtCollider
-            var tumbleComp = __instance.GetComponentInParent<PlayerTumble>();
+            // The hit player, not the HurtCollider's owner, is looked up as the passenger.
             // The alive check runs before the death head check; either match alone blocks the hit.
-            if (tumbleComp != null && tumbleComp.playerAvatar != null
-                && tumbleComp.playerAvatar.photonView != null)
+            if (_player != null && _player.photonView != null)
             {
-                int viewID = tumbleComp.playerAvatar.photonView.ViewID;
+                int viewID = _player.photonView.ViewID;
                 if (CarryFriendBehaviour.IsPassenger(viewID))
                 {
                     return false; // Block: player is alive and being carried

@@ -74,6 +74,12 @@ namespace LordaBex.Tests
                 Assert.Equal(new[] { 1001, 2001, 1, 1 }, guest.Actions(1).Single());
                 Assert.Equal(1001, world.CarrierOf(guestAvatar));
 
+                // A drop naming the stranger's own avatar as the carrier of a passenger it does not carry is refused.
+                world.Spawn(3, "Stranger");
+                stranger.Send(ReceiverGroup.All, 3001, 2001, 1, 2);
+                stranger.Send(ReceiverGroup.MasterClient, 3001, 2001, 1, 6);
+                Assert.False(world.StepUntil(() => world.CarrierOf(guestAvatar) == null, stranger));
+
                 guest.Send(ReceiverGroup.All, 1001, 2001, 1, 2);
                 Assert.True(world.StepUntil(() => world.CarrierOf(guestAvatar) == null, guest));
             }

@@ -43,6 +43,7 @@ namespace LordaBex.Tests
                 world.Step();
 
                 alice.tumble.hurtCollider.PlayerHurt(alice);
+                new GameObject("Hazard").AddComponent<HurtCollider>().PlayerHurt(alice);
                 Impact(crate.impactDetector);
                 Assert.Equal(100, alice.health);
                 Assert.Equal(0, crate.impactDetector.impactCount);
@@ -76,6 +77,32 @@ namespace LordaBex.Tests
                 GameWorld.Kill(alice);
                 world.Seconds(1.1f);
                 Assert.Empty(world.Runtime.ActiveCarries);
+            }
+        }
+
+        [Fact]
+        public void PassengerOfACarrierThatGoesInactiveOrAwayCanMoveAgain()
+        {
+            var (world, alice, bob) = Carry(KeyCode.R);
+            using (world)
+            {
+                Assert.True(PlayerController.instance.rb.isKinematic);
+                bob.gameObject.SetActive(false);
+                world.Seconds(1.1f);
+                Assert.False(world.Runtime.IsPassengerLocal());
+                Assert.False(PlayerController.instance.rb.isKinematic);
+                Assert.False(PlayerController.instance.Crouching);
+
+                alice.transform.position = Vector3.zero;
+                PlayerAvatar carol = world.Spawn(3, "Carol", 1.5f);
+                world.Look(carol);
+                world.Hold(KeyCode.R, 0.7f);
+                Assert.True(PlayerController.instance.rb.isKinematic);
+                Object.Destroy(carol.gameObject);
+                world.Step();
+                Assert.False(world.Runtime.IsPassengerLocal());
+                Assert.False(PlayerController.instance.rb.isKinematic);
+                Assert.False(PlayerController.instance.Crouching);
             }
         }
 
