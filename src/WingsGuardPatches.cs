@@ -4,7 +4,7 @@ using UnityEngine;
 namespace LordaBex
 {
     // ==============================================================
-    // CORE PATCH -- ItemUpgradePlayerTumbleWings.LoopSound
+    // WINGS GUARD -- ItemUpgradePlayerTumbleWingsLogic.LoopSound
     // Stops the wing loop sound and skips the original routine while
     // the player is a passenger.
     // ==============================================================
@@ -31,7 +31,7 @@ namespace LordaBex
     }
 
     // ==============================================================
-    // CORE PATCH -- ItemUpgradePlayerTumbleWings.Update
+    // WINGS GUARD -- ItemUpgradePlayerTumbleWingsLogic.Update
     // Keeps wing visuals hidden for passengers.
     // ==============================================================
     [HarmonyPatch(typeof(ItemUpgradePlayerTumbleWingsLogic), "Update")]
