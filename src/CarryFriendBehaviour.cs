@@ -1015,7 +1015,7 @@ namespace LordaBex
                                 {
                                     // The carrier's health-grab point is turned on only while
                                     // carrying. It is switched off whenever the local carry ends.
-                                    StaticGrabObject healthGrabObj = Plugin.Ref_HealthGrabStaticGrabObject != null ? (StaticGrabObject)Plugin.Ref_HealthGrabStaticGrabObject.Invoke(local.healthGrab) : null;
+                                    StaticGrabObject healthGrabObj = Plugin.Ref_HealthGrabStaticGrabObject != null ? Plugin.Ref_HealthGrabStaticGrabObject.Invoke(local.healthGrab) : null;
                                     if (healthGrabObj != null)
                                     {
                                         healthGrabObj.enabled = false;
@@ -1426,13 +1426,12 @@ namespace LordaBex
                     }
 
                     // Keep passenger's tumbling state and colliders active (throttled)
-                    if (!Plugin.CarriedTumbleCache.TryGetValue(targetViewId, out PlayerTumble cachedTumble) || cachedTumble == null)
+                    if (!Plugin.CarriedTumbleCache.TryGetValue(targetViewId, out PlayerTumble tumble) || tumble == null)
                     {
-                        cachedTumble = GetPlayerTumble(carried);
-                        if (cachedTumble != null)
-                            Plugin.CarriedTumbleCache[targetViewId] = cachedTumble;
+                        tumble = GetPlayerTumble(carried);
+                        if (tumble != null)
+                            Plugin.CarriedTumbleCache[targetViewId] = tumble;
                     }
-                    PlayerTumble tumble = cachedTumble;
                     if (tumble != null)
                     {
                         // Enforce forced active tumbling state by periodically toggling tumble request (throttled to 0.8s)
@@ -1773,11 +1772,10 @@ namespace LordaBex
                             // Handshake (mod installed check): the Master Client answers the sender and pushes the current state to it only
                             if (PhotonNetwork.IsMasterClient)
                             {
-                                int sender = senderActor;
                                 // The reply goes to the whole room with the requester's actor
                                 // number in the target slot. Only the client whose actor number
                                 // matches accepts it.
-                                SendCarryEvent(PhotonNetwork.LocalPlayer.ActorNumber, sender, 0, 4);
+                                SendCarryEvent(PhotonNetwork.LocalPlayer.ActorNumber, senderActor, 0, 4);
 
                                 // Push global settings config and active carry list state to the joining player
                                 object[] configData = new object[5]
@@ -1791,7 +1789,7 @@ namespace LordaBex
                                 try
                                 {
                                     PhotonNetwork.RaiseEvent(CarryEventCode, configData, 
-                                        new RaiseEventOptions { TargetActors = new int[] { sender } }, 
+                                        new RaiseEventOptions { TargetActors = new int[] { senderActor } }, 
                                         SendOptions.SendReliable);
                                 }
                                 catch { }
@@ -1801,7 +1799,7 @@ namespace LordaBex
                                 // that is not a findable avatar is sent as a head (type 2).
                                 foreach (var kvp in ActiveCarries)
                                 {
-                                    SendCarryEventToPlayer(sender, kvp.Value, kvp.Key, FindPlayerAvatarByViewID(kvp.Key) == null ? 2 : 1, 1);
+                                    SendCarryEventToPlayer(senderActor, kvp.Value, kvp.Key, FindPlayerAvatarByViewID(kvp.Key) == null ? 2 : 1, 1);
                                 }
                             }
                         }
@@ -1975,7 +1973,7 @@ namespace LordaBex
                         {
                             if (local != null && local.healthGrab != null)
                             {
-                                StaticGrabObject healthGrabObj = Plugin.Ref_HealthGrabStaticGrabObject != null ? (StaticGrabObject)Plugin.Ref_HealthGrabStaticGrabObject.Invoke(local.healthGrab) : null;
+                                StaticGrabObject healthGrabObj = Plugin.Ref_HealthGrabStaticGrabObject != null ? Plugin.Ref_HealthGrabStaticGrabObject.Invoke(local.healthGrab) : null;
                                 if (healthGrabObj != null)
                                 {
                                     healthGrabObj.enabled = false;
@@ -2297,7 +2295,7 @@ namespace LordaBex
                         {
                             if (carrierObjAvatar.healthGrab != null)
                             {
-                                StaticGrabObject healthGrabObj = Plugin.Ref_HealthGrabStaticGrabObject != null ? (StaticGrabObject)Plugin.Ref_HealthGrabStaticGrabObject.Invoke(carrierObjAvatar.healthGrab) : null;
+                                StaticGrabObject healthGrabObj = Plugin.Ref_HealthGrabStaticGrabObject != null ? Plugin.Ref_HealthGrabStaticGrabObject.Invoke(carrierObjAvatar.healthGrab) : null;
                                 if (healthGrabObj != null)
                                 {
                                     healthGrabObj.enabled = false;
@@ -2429,7 +2427,7 @@ namespace LordaBex
                         {
                             if (carrierObjAvatar.healthGrab != null)
                             {
-                                StaticGrabObject healthGrabObj = Plugin.Ref_HealthGrabStaticGrabObject != null ? (StaticGrabObject)Plugin.Ref_HealthGrabStaticGrabObject.Invoke(carrierObjAvatar.healthGrab) : null;
+                                StaticGrabObject healthGrabObj = Plugin.Ref_HealthGrabStaticGrabObject != null ? Plugin.Ref_HealthGrabStaticGrabObject.Invoke(carrierObjAvatar.healthGrab) : null;
                                 if (healthGrabObj != null)
                                 {
                                     healthGrabObj.enabled = true;
@@ -2477,10 +2475,9 @@ namespace LordaBex
 
                         _myCarriedHeadPgo = headObj.GetComponent<PhysGrabObject>();
                         _myCarriedHeadPv = headObj.GetComponent<PhotonView>();
-                        PhotonView headPvLocal = _myCarriedHeadPv;
-                        if (headPvLocal != null && !headPvLocal.IsMine)
+                        if (_myCarriedHeadPv != null && !_myCarriedHeadPv.IsMine)
                         {
-                            headPvLocal.RequestOwnership();
+                            _myCarriedHeadPv.RequestOwnership();
                         }
 
                         if (carrierObjAvatar.physGrabber != null)
@@ -2899,10 +2896,10 @@ namespace LordaBex
                         {
                             if (Plugin.Ref_PhysGrabberGrabbed != null && Plugin.Ref_PhysGrabberGrabbed.Invoke(local.physGrabber))
                             {
-                                StaticGrabObject grabbedStatic = Plugin.Ref_PhysGrabberGrabbedStaticGrabObject != null ? (StaticGrabObject)Plugin.Ref_PhysGrabberGrabbedStaticGrabObject.Invoke(local.physGrabber) : null;
+                                StaticGrabObject grabbedStatic = Plugin.Ref_PhysGrabberGrabbedStaticGrabObject != null ? Plugin.Ref_PhysGrabberGrabbedStaticGrabObject.Invoke(local.physGrabber) : null;
                                 if (grabbedStatic != null && _myCarrier.healthGrab != null)
                                 {
-                                    StaticGrabObject healthGrabStatic = Plugin.Ref_HealthGrabStaticGrabObject != null ? (StaticGrabObject)Plugin.Ref_HealthGrabStaticGrabObject.Invoke(_myCarrier.healthGrab) : null;
+                                    StaticGrabObject healthGrabStatic = Plugin.Ref_HealthGrabStaticGrabObject != null ? Plugin.Ref_HealthGrabStaticGrabObject.Invoke(_myCarrier.healthGrab) : null;
                                     // A passenger that grabs its carrier's health-grab point
                                     // dismounts, so the two are never grabbing each other.
                                     if (healthGrabStatic != null && grabbedStatic == healthGrabStatic)
@@ -3066,10 +3063,10 @@ namespace LordaBex
                                     {
                                         if (Plugin.Ref_PhysGrabberGrabbed != null && Plugin.Ref_PhysGrabberGrabbed.Invoke(targetPlayer.physGrabber))
                                         {
-                                            StaticGrabObject grabbedStatic = Plugin.Ref_PhysGrabberGrabbedStaticGrabObject != null ? (StaticGrabObject)Plugin.Ref_PhysGrabberGrabbedStaticGrabObject.Invoke(targetPlayer.physGrabber) : null;
+                                            StaticGrabObject grabbedStatic = Plugin.Ref_PhysGrabberGrabbedStaticGrabObject != null ? Plugin.Ref_PhysGrabberGrabbedStaticGrabObject.Invoke(targetPlayer.physGrabber) : null;
                                             if (grabbedStatic != null && local.healthGrab != null)
                                             {
-                                                StaticGrabObject healthGrabStatic = Plugin.Ref_HealthGrabStaticGrabObject != null ? (StaticGrabObject)Plugin.Ref_HealthGrabStaticGrabObject.Invoke(local.healthGrab) : null;
+                                                StaticGrabObject healthGrabStatic = Plugin.Ref_HealthGrabStaticGrabObject != null ? Plugin.Ref_HealthGrabStaticGrabObject.Invoke(local.healthGrab) : null;
                                                 if (healthGrabStatic != null && grabbedStatic == healthGrabStatic)
                                                 {
                                                     shouldForceRelease = true;
@@ -3396,7 +3393,7 @@ namespace LordaBex
                     {
                         PlayerTumble victimTumble = GetPlayerTumble(p);
                         PhysGrabObject targetPgo = victimTumble != null ? GetTumblePhysGrabObject(victimTumble) : null;
-                        PhysGrabObject grabbedPgo = Plugin.Ref_PhysGrabberGrabbedPhysGrabObject != null ? (PhysGrabObject)Plugin.Ref_PhysGrabberGrabbedPhysGrabObject.Invoke(local.physGrabber) : null;
+                        PhysGrabObject grabbedPgo = Plugin.Ref_PhysGrabberGrabbedPhysGrabObject != null ? Plugin.Ref_PhysGrabberGrabbedPhysGrabObject.Invoke(local.physGrabber) : null;
                         if (targetPgo != null && grabbedPgo != null && targetPgo == grabbedPgo)
                         {
                             return true;
@@ -3405,7 +3402,7 @@ namespace LordaBex
                     else if (target is PlayerDeathHead head)
                     {
                         PhysGrabObject targetPgo = head.GetComponent<PhysGrabObject>();
-                        PhysGrabObject grabbedPgo = Plugin.Ref_PhysGrabberGrabbedPhysGrabObject != null ? (PhysGrabObject)Plugin.Ref_PhysGrabberGrabbedPhysGrabObject.Invoke(local.physGrabber) : null;
+                        PhysGrabObject grabbedPgo = Plugin.Ref_PhysGrabberGrabbedPhysGrabObject != null ? Plugin.Ref_PhysGrabberGrabbedPhysGrabObject.Invoke(local.physGrabber) : null;
                         if (targetPgo != null && grabbedPgo != null && targetPgo == grabbedPgo)
                         {
                             return true;
@@ -3954,7 +3951,7 @@ namespace LordaBex
             try
             {
                 PhysGrabObjectImpactDetector impactDetector = Plugin.Ref_PhysGrabObjectImpactDetector != null
-                    ? (PhysGrabObjectImpactDetector)Plugin.Ref_PhysGrabObjectImpactDetector.Invoke(physGrabObject)
+                    ? Plugin.Ref_PhysGrabObjectImpactDetector.Invoke(physGrabObject)
                     : null;
                 if (impactDetector != null && Plugin.Delegate_ImpactDisable != null)
                 {
