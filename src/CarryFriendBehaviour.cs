@@ -696,7 +696,7 @@ namespace LordaBex
 
                 // Find target avatar or head
                 PlayerAvatar passenger = FindPlayerAvatarByViewID(passengerViewId);
-                PlayerDeathHead head = FindDeathHeadByViewID(passengerViewId);
+                PlayerDeathHead head = FindPlayerDeathHeadByViewID(passengerViewId);
 
                 // If target object is completely gone, remove from list
                 if (passenger == null && head == null)
@@ -2458,7 +2458,7 @@ namespace LordaBex
             }
             else if (targetType == 2)
             {
-                PlayerDeathHead headObj = FindDeathHeadByViewID(targetViewId);
+                PlayerDeathHead headObj = FindPlayerDeathHeadByViewID(targetViewId);
                 if (headObj == null) return;
 
                 if (actionType == 1)
@@ -3382,7 +3382,7 @@ namespace LordaBex
             return false;
         }
 
-        private bool IsGrabingTarget(PlayerAvatar local, object target)
+        private bool IsGrabbingTarget(PlayerAvatar local, object target)
         {
             if (local == null || target == null || local.physGrabber == null) return false;
             try
@@ -3971,7 +3971,7 @@ namespace LordaBex
 
                 if (FindPlayerAvatarByViewID(targetHeadViewId) == null)
                 {
-                    PlayerDeathHead headObj = FindDeathHeadByViewID(targetHeadViewId);
+                    PlayerDeathHead headObj = FindPlayerDeathHeadByViewID(targetHeadViewId);
                     if (headObj != null)
                     {
                         PhotonView headPv = headObj.GetComponent<PhotonView>();
@@ -4171,7 +4171,7 @@ namespace LordaBex
             return null;
         }
 
-        private PlayerDeathHead FindDeathHeadByViewID(int viewId)
+        private PlayerDeathHead FindPlayerDeathHeadByViewID(int viewId)
         {
             PhotonView view = PhotonView.Find(viewId);
             if (view != null)
@@ -4179,11 +4179,6 @@ namespace LordaBex
                 return view.GetComponent<PlayerDeathHead>();
             }
             return null;
-        }
-
-        private PlayerDeathHead FindPlayerDeathHeadByViewID(int viewId)
-        {
-            return FindDeathHeadByViewID(viewId);
         }
 
         // Safely override PlayerTumble passenger timer avoiding local lock bug
