@@ -412,7 +412,7 @@ namespace LordaBex
         {
             if (Plugin.IsHeadTopMode())
             {
-                // --- Mode 6: Head Top Mode ---
+                // --- Head Top Mode ---
                 float verticalSpacing = 0.6f;
                 // Each passenger sits 0.6 m above the one before. Example: with CarryHeight 2.3,
                 // index 2 sits at 2.3 + 1.2 = 3.5 m.
@@ -434,7 +434,7 @@ namespace LordaBex
             }
             else if (Plugin.IsOrbitMode())
             {
-                // --- Mode 4: 180-Degree Orbital Flight Mode ---
+                // --- 180-Degree Orbital Flight Mode ---
                 float height = Plugin.CarryHeight();
                 float orbitRadius = 0.55f; // Max radius to 1.10m
 
@@ -487,7 +487,7 @@ namespace LordaBex
             }
             else if (Plugin.IsTrainMode())
             {
-                // --- Mode 4: Train Mode ---
+                // --- Train Mode ---
                 float height = Plugin.CarryHeight();
                 float trainSpacing = 0.5f; // Fixed spacing of 0.5 meters
 
@@ -504,7 +504,7 @@ namespace LordaBex
             }
             else if (Plugin.IsFrontMode())
             {
-                // --- Mode 5: Front Embracing Mode ---
+                // --- Front Embracing Mode ---
                 float height = Plugin.CarryHeight();
                 float frontOffset = 0.5f;
 
@@ -531,7 +531,7 @@ namespace LordaBex
                 return;
             }
 
-            // --- Mode 1: Arc Backpack Mode ---
+            // --- Arc Backpack Mode ---
             float backpackHeight = Plugin.CarryHeight();
 
             float passengerLateralOffset;
@@ -1147,7 +1147,7 @@ namespace LordaBex
                                 if (passengerIndex < 0) passengerIndex = 0;
                             }
 
-                            // Call new unified angular generation helper
+                            // Pose of this passenger's slot
                             Vector3 targetPos;
                             Quaternion targetRot;
                             CalcCarryPose(_myCarrier, passengerIndex, passengerCount, out targetPos, out targetRot);
@@ -1240,7 +1240,7 @@ namespace LordaBex
                                     headPgo.OverrideMass(0.05f, 0.1f);
                                 }
 
-                                // Call new unified angular generation helper
+                                // Pose of this passenger's slot
                                 Vector3 targetPos;
                                 Quaternion targetRot;
                                 CalcCarryPose(local, passengerIndex, passengerCountVal, out targetPos, out targetRot);
@@ -1365,7 +1365,7 @@ namespace LordaBex
                     }
                     if (carried == null) continue;
 
-                    // Call new unified angular generation helper
+                    // Pose of this passenger's slot
                     Vector3 targetPos;
                     Quaternion targetRot;
                     CalcCarryPose(carrier, passengerIndex, passengerCount, out targetPos, out targetRot);
@@ -1527,7 +1527,7 @@ namespace LordaBex
                         catch { }
                     }
 
-                    // 4. Absolute Detector Physics Silencing Layer in LateUpdate (throttled at 1s)
+                    // Absolute Detector Physics Silencing Layer in LateUpdate (throttled at 1s)
                     if (shouldUpdatePoses)
                     {
                         try
@@ -4030,7 +4030,7 @@ namespace LordaBex
                                     passengerIndex = sortedTargets.IndexOf(targetHeadViewId);
                                     if (passengerIndex < 0) passengerIndex = 0;
 
-                                    // Call new unified angular generation helper
+                                    // Pose of this passenger's slot
                                     Vector3 targetPos;
                                     Quaternion targetRot;
                                     CalcCarryPose(carrier, passengerIndex, passengerCount, out targetPos, out targetRot);
