@@ -251,7 +251,7 @@ public class Plugin : BaseUnityPlugin
         // classes below run; the settings are still bound so the switch can be turned back on.
         if (!IsStaticModEnabled())
         {
-            Logger.LogInfo("CarryFriend v1.0.4 已禁用。");
+            Logger.LogInfo("CarryFriend v" + PluginVersion + " 已禁用。");
             return;
         }
 
@@ -300,7 +300,7 @@ public class Plugin : BaseUnityPlugin
             Logger.LogError("Harmony patch or delegate compilation failed: " + ex.Message);
         }
 
-        Logger.LogInfo("CarryFriend v1.0.4 物理重构与多端兼容分拆版已加载（仅在游戏中激活）。");
+        Logger.LogInfo("CarryFriend v" + PluginVersion + " 物理重构与多端兼容分拆版已加载（仅在游戏中激活）。");
     }
 
     private void BindConfig()
@@ -476,7 +476,7 @@ public class Plugin : BaseUnityPlugin
             Config.Reload();
             Logger.LogWarning(string.IsNullOrWhiteSpace(fileVersion)
                 ? "Old config without Mod Version, reset to defaults / 旧配置无版本号，已重置。"
-                : "Config version " + fileVersion + " -> 1.0.4, reset to defaults / 配置版本不一致，已重置。");
+                : "Config version " + fileVersion + " -> " + PluginVersion + ", reset to defaults / 配置版本不一致，已重置。");
         }
         catch (Exception ex)
         {
