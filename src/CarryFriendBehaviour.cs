@@ -4649,7 +4649,7 @@ namespace LordaBex
             // Defaults used until the host's config arrives. A client's handshake flag also
             // resets, so the handshake runs again after every reset.
             _isHostModInstalled = PhotonNetwork.IsMasterClient;
-            Plugin.HostMaxCarryCount = 20;
+            Plugin.HostMaxCarryCount = Plugin.MaxCarryCountCeiling;
             Plugin.HostRequiredHoldTime = 0.6f;
             Plugin.HostCarryHeight = 2.3f;
             Plugin.HostCarryPosition = CarryPosition.垂直背起;

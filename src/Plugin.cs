@@ -35,7 +35,7 @@ public class Plugin : BaseUnityPlugin
     public const int MaxCarryCountCeiling = 20;
 
     // 房主的单人最大背负人数，房客使用此主机同步值。
-    public static int HostMaxCarryCount = 20;
+    public static int HostMaxCarryCount = MaxCarryCountCeiling;
 
     // 房主的读条时长（秒），房客使用此主机同步值。
     public static float HostRequiredHoldTime = 0.6f;
