@@ -157,7 +157,7 @@ namespace LordaBex.Tests
                 Assert.True(world.StepUntil(() => !CarryFriendBehaviour.IsPassenger(1002), host));
                 Assert.Equal(local.transform.position - local.transform.forward * 0.35f + Vector3.up * 0.4f, head.transform.position);
 
-                // Job 14: a carried head that is destroyed leaves the table.
+                // A carried head that is destroyed leaves the table.
                 host.Send(ReceiverGroup.All, 2001, 1002, 2, 1);
                 Assert.True(world.StepUntil(() => CarryFriendBehaviour.IsPassenger(1002), host));
                 UnityEngine.Object.Destroy(head.gameObject);
